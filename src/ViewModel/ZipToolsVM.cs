@@ -133,12 +133,12 @@ namespace AutoUpgrade.ViewModel {
 					fileBuffers.Add(@"\Bin\SoftFileList.xml", encXml);
 					Message = LanguageHelper.GetLanguageResource("Processing", "正在处理:") + "/Bin/SoftFileList.xml";
 					ProcessValue = 98;
-					ZipHelper.ZipFiles(newFilePath, fileBuffers, "", 0);
-					ProcessValue = 100;
-					fileBuffers.Clear();
-					CommonMethod.Delay(100, 10);
-					infos.Clear();
 				}
+				ZipHelper.ZipFiles(newFilePath, fileBuffers, "", 0);
+				ProcessValue = 100;
+				fileBuffers.Clear();
+				CommonMethod.Delay(100, 10);
+				infos.Clear();
 				Controls.CustomerMessageBox.ShowDialog(LanguageHelper.GetLanguageResource("FilePackComp", "文件打包完成!"));
 				GridEnable = true;
 				CommonMethod.GCMemary();
