@@ -30,7 +30,7 @@ namespace Nova.Codec.KeyCodec {
 					using (var decryptor = aes.CreateDecryptor()) {
 						var plain = decryptor.TransformFinalBlock(encrypted, 16, encrypted.Length - 16);
 						var body = plain.Skip(32).ToArray();
-						if (plain.Length < 32 || !SHA256.Create().ComputeHash(body).SequenceEqual(plain.Take(32))) {
+						if (!SHA256.Create().ComputeHash(body).SequenceEqual(plain.Take(32))) {
 							return false;
 						}
 						data = body;
