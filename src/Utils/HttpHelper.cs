@@ -29,10 +29,10 @@ namespace AutoUpgrade.Utils {
 								ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 								break;
 							case 1:
-								ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+								ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls;
 								break;
 							default:
-								ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+								ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 								break;
 						}
 						var requestTime = DateTime.Now;
@@ -81,7 +81,8 @@ namespace AutoUpgrade.Utils {
 			}
 			catch (Exception e) {
 				string msg = e.ToString();
-				return msg;
+				logger.Error(msg);
+				return null;
 			}
 		}
 

@@ -151,8 +151,8 @@ namespace AutoUpgrade.ViewModel {
 			};
 			if (ofd.ShowDialog().GetValueOrDefault()) {
 				var fileName = ofd.FileName;
-				DetectingLoaclDiffence(fileName);
 				WatingVisible = Visibility.Visible;
+				DetectingLoaclDiffence(fileName);
 			}
 		}
 
@@ -256,7 +256,7 @@ namespace AutoUpgrade.ViewModel {
 						logger.Error(err.Message);
 						continue;
 					}
-					CurFileIndex = ((++backIndex) + 1) * 100.0 / totalCount;
+					CurFileIndex = (++backIndex) * 100.0 / totalCount;
 					CommonMethod.Delay(20, 10);
 				}
 				CommonMethod.StartProcess(softDir);

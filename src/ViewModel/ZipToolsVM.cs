@@ -57,7 +57,7 @@ namespace AutoUpgrade.ViewModel {
 			}
 		}
 		private void PerformZipPackage(object commandParameter) {
-			if (string.IsNullOrEmpty(PackagePath)) {
+			if (string.IsNullOrEmpty(PackagePath) || !Directory.Exists(PackagePath)) {
 				Controls.CustomerMessageBox.ShowDialog(LanguageHelper.GetLanguageResource("SelectPackDir", "请选择安装包目录！"));
 				return;
 			}
@@ -130,7 +130,7 @@ namespace AutoUpgrade.ViewModel {
 					var xml = XmlHelper.SerializeData(infos);
 					var encXml = new byte[] { };
 					DataFileKeyCodec.EncryptData(xml, ref encXml);
-					fileBuffers.Add(@"\Bin\SoftFileList.xml", encXml);
+					fileBuffers[@"\Bin\SoftFileList.xml"] = encXml;
 					Message = LanguageHelper.GetLanguageResource("Processing", "正在处理:") + "/Bin/SoftFileList.xml";
 					ProcessValue = 98;
 				}

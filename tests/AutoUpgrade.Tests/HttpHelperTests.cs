@@ -63,6 +63,9 @@ namespace AutoUpgrade.Tests {
 			AppConfig.Token = "abc";
 			Assert.Equal("GET?token=abc", HttpHelper.HttpGet(this.url + "echo", "t"));
 			Assert.Equal(10, HttpHelper.GetFileSize(this.url + "file"));
+			Assert.Null(HttpHelper.HttpGet(this.url + "missing", ""));
+			Assert.Null(HttpHelper.GetHttpResponse(this.url + "missing"));
+			Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
 		}
 
 		[Fact]
