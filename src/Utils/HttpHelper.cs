@@ -35,7 +35,6 @@ namespace AutoUpgrade.Utils {
 								ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 								break;
 						}
-						var requestTime = DateTime.Now;
 						httpRequest = (HttpWebRequest)WebRequest.Create(url);
 						httpRequest.Method = "GET";
 						response = httpRequest.GetResponse();
@@ -80,8 +79,7 @@ namespace AutoUpgrade.Utils {
 				return responseString;
 			}
 			catch (Exception e) {
-				string msg = e.ToString();
-				logger.Error(msg);
+				logger.Error(e.ToString());
 				return null;
 			}
 		}
@@ -147,7 +145,7 @@ namespace AutoUpgrade.Utils {
 
 		public static void Download(string obsUrl, string downloadSetup, long offset) {
 			int bufferSize = CommonMethod.GetBufferCache();
-			ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
+			ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 			var wbRequest = (HttpWebRequest)WebRequest.Create(obsUrl);
 			wbRequest.Timeout = 10000;
 			wbRequest.ReadWriteTimeout = 30000;
@@ -170,11 +168,10 @@ namespace AutoUpgrade.Utils {
 		public static long GetFileSize(string obsUrl) {
 			long fileSize = 0;
 			try {
-				ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
+				ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 				var wbRequest = (HttpWebRequest)WebRequest.Create(obsUrl);
 				wbRequest.Timeout = 30000;
-				var webResponse = (HttpWebResponse)wbRequest.GetResponse();
-				using (HttpWebResponse webResponse1 = (HttpWebResponse)wbRequest.GetResponse()) {
+				using (var webResponse = (HttpWebResponse)wbRequest.GetResponse()) {
 					fileSize = webResponse.ContentLength;
 				}
 			}
