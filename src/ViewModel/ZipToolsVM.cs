@@ -70,7 +70,7 @@ namespace AutoUpgrade.ViewModel {
 				var allFiles = Directory.GetFiles(PackagePath, "*.*", System.IO.SearchOption.AllDirectories);
 				var dirName = string.Empty;
 				if (IsSoftWare) {
-					var copyFile = allFiles.ToList().FirstOrDefault(r => r.EndsWith("CopyRight.xml"));
+					var copyFile = allFiles.FirstOrDefault(r => r.EndsWith("CopyRight.xml"));
 					if (string.IsNullOrEmpty(copyFile)) {
 						Controls.CustomerMessageBox.ShowDialog(LanguageHelper.GetLanguageResource("VerNotFound", "未找到软件版本信息文件!"));
 						GridEnable = true;
